@@ -167,8 +167,9 @@ namespace SeldeNex
             unit.Text = i == 7 ? "KB" : i == 6 ? "%" : "px";
             // Percent is capped at 100 and the other custom modes at 20000. The stored value is
             // clamped before assignment because NumericUpDown throws when Value is outside its
-            // range.
-            if (sel) { num.Maximum = i == 6 ? 100 : i == 7 ? 20000 : 20000; num.Value = Math.Max(num.Minimum, Math.Min(num.Maximum, custom[i])); }
+            // range. The range is widened first and narrowed after, because a new Maximum clamps
+            // Value and raises ValueChanged, which would store the previous mode's value here.
+            if (sel) { num.Maximum = 20000; num.Value = Math.Max(num.Minimum, Math.Min(num.Maximum, custom[i])); num.Maximum = i == 6 ? 100 : i == 7 ? 20000 : 20000; }
             QLabel();
             if (!loading) ShowFiles();
         }
