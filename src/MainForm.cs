@@ -270,7 +270,9 @@ namespace SeldeNex
                     failed = why; result.Cursor = why.Count > 0 ? Cursors.Hand : Cursors.Default;
                     if (why.Count > 0) result.Text += "（押すと理由）";
                     // 1枚だけなら、出来たものをクリップボードにも入れる（メールやチャットにそのまま貼れる）
-                    if (ok == 1 && job.Count == 1 && last != null) { try { using (var im = new Bitmap(last)) Clipboard.SetImage(im); result.Text += "\nコピーもしました（そのまま貼り付けできます）"; } catch (Exception) { } }
+                    // The clipboard gets a copy of its own: a clipboard that keeps the object it is
+                    // given, as Mono's does, would otherwise hold a disposed bitmap.
+                    if (ok == 1 && job.Count == 1 && last != null) { try { using (var im = new Bitmap(last)) Clipboard.SetImage(new Bitmap(im)); result.Text += "\nコピーもしました（そのまま貼り付けできます）"; } catch (Exception) { } }
                     // Decoded full-size images can leave a large working set, so memory is
                     // collected and returned after each batch.
                     GC.Collect(); Trim();
