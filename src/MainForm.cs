@@ -516,6 +516,9 @@ namespace SeldeNex
         // ── 二つ目以降の起動（右クリック：複数選択を全部足す）
         void Listen()
         {
+            // BeginInvoke below needs the window handle, so it is made now, before a later launch
+            // can connect, and not only when Application.Run shows the form.
+            CreateHandle();
             new Thread(delegate ()
             {
                 while (true)
@@ -592,8 +595,8 @@ namespace SeldeNex
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 var f = new MainForm(args, demo);
-                // The listener starts before Application.Run; its BeginInvoke calls need the
-                // window handle, which is created once the form is shown.
+                // The listener starts before Application.Run; it creates the window handle that
+                // its BeginInvoke calls need.
                 f.Listen();
                 Application.Run(f);
             }

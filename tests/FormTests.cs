@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -279,19 +280,23 @@ namespace SeldeNex.Tests
         [Fact]
         public void LaterLaunchesHandTheirPathsThroughThePipe()
         {
+            // A later launch as Send makes it: its paths joined by '\n'.
+            void Launch(string text)
+            {
+                using (var c = new NamedPipeClientStream(".", "SeldeNex.Files", PipeDirection.Out))
+                {
+                    c.Connect(30000);
+                    var data = Encoding.UTF8.GetBytes(text);
+                    c.Write(data, 0, data.Length);
+                }
+            }
             Files.Settings("auto=1");
             string d = Files.Folder(), a = Files.Image(Path.Combine(d, "a.jpg"), 400, 300), b = Files.Image(Path.Combine(d, "b.jpg"), 400, 300);
             using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\"") { UseShellExecute = false }))
             {
                 try
                 {
-                    // One later launch with two files, as Send joins them.
-                    using (var c = new NamedPipeClientStream(".", "SeldeNex.Files", PipeDirection.Out))
-                    {
-                        c.Connect(30000);
-                        var data = Encoding.UTF8.GetBytes(a + "\n" + b);
-                        c.Write(data, 0, data.Length);
-                    }
+                    Launch(a + "\n" + b);
                     var end = DateTime.Now.AddSeconds(30);
                     while (!File.Exists(Path.Combine(d, "b_small.jpg")) && DateTime.Now < end) Thread.Sleep(100);
                     Assert.True(File.Exists(Path.Combine(d, "a_small.jpg")));
@@ -299,6 +304,17 @@ namespace SeldeNex.Tests
                 }
                 finally { p.Kill(); }
             }
+            // In this process, in Main's order: a launch that comes before the window is shown is
+            // kept.
+            Files.Settings("auto=1", "out=2");
+            string e = Files.Image(Path.Combine(d, "e.jpg"), 4000, 3000);
+            Ui.Run(() =>
+            {
+                var f = new MainForm(new string[0], true);
+                typeof(MainForm).GetMethod("Listen", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+                Launch(e); Thread.Sleep(500);
+                using (var w = new Window(f)) Ui.Pump(() => w.Result.Text.StartsWith("1枚 "), 20000);
+            });
         }
 
         [Fact]

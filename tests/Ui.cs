@@ -51,7 +51,8 @@ namespace SeldeNex.Tests
     sealed class Window : IDisposable
     {
         public readonly MainForm Form;
-        public Window(bool demo, params string[] args) { Form = new MainForm(args, demo); Form.Show(); Application.DoEvents(); }
+        public Window(bool demo, params string[] args) : this(new MainForm(args, demo)) { }
+        public Window(MainForm form) { Form = form; Form.Show(); Application.DoEvents(); }
         public void Dispose() { if (!Form.IsDisposed) Form.Close(); Form.Dispose(); }
 
         Control[] All => Form.Controls.Cast<Control>().ToArray();
