@@ -535,8 +535,9 @@ namespace SeldeNex
                             // brings the window forward.
                             var r = new StreamReader(s).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             // Add must run on the UI thread; the call restores and activates the
-                            // window so the user sees the added files.
-                            BeginInvoke((Action)delegate { Add(r, true); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); });
+                            // window so the user sees the added files. As in Main, only a launch
+                            // with paths counts as a menu start and restarts the auto-run timer.
+                            BeginInvoke((Action)delegate { Add(r, r.Length > 0); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); });
                         }
                     }
                     catch (Exception) { Thread.Sleep(200); }

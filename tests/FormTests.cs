@@ -280,7 +280,7 @@ namespace SeldeNex.Tests
         [Fact]
         public void LaterLaunchesHandTheirPathsThroughThePipe()
         {
-            // A later launch as Send makes it: its paths joined by '\n'.
+            // A later launch as Send makes it: its paths joined by '\n', or "" when it has none.
             void Launch(string text)
             {
                 using (var c = new NamedPipeClientStream(".", "SeldeNex.Files", PipeDirection.Out))
@@ -305,15 +305,22 @@ namespace SeldeNex.Tests
                 finally { p.Kill(); }
             }
             // In this process, in Main's order: a launch that comes before the window is shown is
-            // kept.
+            // kept, and one with no paths adds nothing and starts no run.
             Files.Settings("auto=1", "out=2");
-            string e = Files.Image(Path.Combine(d, "e.jpg"), 4000, 3000);
+            string e = Files.Image(Path.Combine(d, "e.jpg"), 4000, 3000), g = Files.Image(Path.Combine(d, "g.jpg"), 4000, 3000);
             Ui.Run(() =>
             {
                 var f = new MainForm(new string[0], true);
                 typeof(MainForm).GetMethod("Listen", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
                 Launch(e); Thread.Sleep(500);
-                using (var w = new Window(f)) Ui.Pump(() => w.Result.Text.StartsWith("1枚 "), 20000);
+                using (var w = new Window(f))
+                {
+                    Ui.Pump(() => w.Result.Text.StartsWith("1枚 "), 20000);
+                    w.Drag(g); Launch("");
+                    var end = DateTime.Now.AddSeconds(2);
+                    Ui.Pump(() => DateTime.Now > end);
+                    Assert.Equal(new Size(4000, 3000), Files.Dims(g));
+                }
             });
         }
 
