@@ -169,7 +169,7 @@ namespace SeldeNex
             // clamped before assignment because NumericUpDown throws when Value is outside its
             // range. The range is widened first and narrowed after, because a new Maximum clamps
             // Value and raises ValueChanged, which would store the previous mode's value here.
-            if (sel) { num.Maximum = 20000; num.Value = Math.Max(num.Minimum, Math.Min(num.Maximum, custom[i])); num.Maximum = i == 6 ? 100 : i == 7 ? 20000 : 20000; }
+            if (sel) { num.Maximum = 20000; num.Value = Math.Max(num.Minimum, Math.Min(num.Maximum, custom[i])); num.Maximum = i == 6 ? 100 : 20000; }
             QLabel();
             if (!loading) ShowFiles();
         }
