@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
@@ -15,7 +16,7 @@ namespace SeldeNex
 {
     // ネコまとめて縮小（Windows 版）
     // ─ C#。WinForms。管理者権限は要らない。
-    internal class MainForm : System.Windows.Forms.Form
+    internal class MainForm : Form
     {
         /// <summary>
         /// The pipe name is shared by Listen and Send, so both ends must use the same string for
@@ -28,7 +29,7 @@ namespace SeldeNex
         /// </summary>
         const string MENU = @"Software\Classes\SystemFileAssociations\image\shell\SeldeNex";
 
-        readonly System.Collections.Generic.List<string> files = new System.Collections.Generic.List<string>();
+        readonly List<string> files = new List<string>();
         readonly Label drop = new Label(), qLabel = new Label(), unit = new Label(), result = new Label();
         readonly ComboBox size = new ComboBox(), fmt = new ComboBox(), outMode = new ComboBox();
         readonly NumericUpDown num = new NumericUpDown();
@@ -187,10 +188,10 @@ namespace SeldeNex
             using (var dlg = new OpenFileDialog { Multiselect = true, Filter = "画像|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff;*.heic;*.heif;*.webp;*.avif" })
                 if (dlg.ShowDialog(this) == DialogResult.OK) Add(dlg.FileNames, false);
         }
-        public void Add(System.Collections.Generic.IEnumerable<string> items, bool menuStart)
+        public void Add(IEnumerable<string> items, bool menuStart)
         {
             if (running) return;
-            System.Collections.Generic.List<string> add = Logic.Collect(items, Directory.Exists, d => { try { return Directory.GetFiles(d); } catch (Exception) { return new string[0]; } });
+            List<string> add = Logic.Collect(items, Directory.Exists, d => { try { return Directory.GetFiles(d); } catch (Exception) { return new string[0]; } });
             foreach (var item in add)
                 if (!files.Contains(item, StringComparer.OrdinalIgnoreCase)) files.Add(item);
             // Each menu launch passes its own selection through the pipe, so the auto-run
@@ -250,7 +251,7 @@ namespace SeldeNex
             new Thread(delegate ()
             {
                 long before = 0, after = 0; int ok = 0, bad = 0; string last = null;
-                var why = new System.Collections.Generic.List<string>();
+                var why = new List<string>();
                 foreach (var f in job)
                 {
                     // One bad file is recorded and skipped, and the rest of the batch continues.
@@ -279,7 +280,7 @@ namespace SeldeNex
                 });
             }) { IsBackground = true }.Start();
         }
-        System.Collections.Generic.List<string> failed = new System.Collections.Generic.List<string>();
+        List<string> failed = new List<string>();
 
         class Opt { public SizeMode Mode; public int Value, Quality; public string Fmt; public OutMode Out; public bool NoUp, Strip, KeepTime; }
         Opt Options()
