@@ -585,10 +585,9 @@ namespace SeldeNex
         {
             bool demo = args.Length > 0 && args[0] == "--demo";
             if (demo) args = args.Skip(1).ToArray();
-            bool created;
             // The mutex is held for the app's whole life; only the first launch gets created =
             // true.
-            using (new Mutex(true, "SeldeNex.SingleInstance", out created))
+            using (new Mutex(true, "SeldeNex.SingleInstance", out bool created))
             {
                 // すでに開いているなら、そちらに渡して終わる
                 if (!created && Send(args.Length > 0 ? args : new[] { "" })) return;
