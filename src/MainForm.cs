@@ -389,8 +389,10 @@ namespace SeldeNex
         static Bitmap Draw(Image img, Size sz, bool jpeg)
         {
             var bmp = new Bitmap(sz.Width, sz.Height, jpeg ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb);
-            // The source DPI is copied so the output keeps the same print size metadata.
-            bmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);   // 元の解像度を引き継ぐ
+            // The source DPI is copied so the output keeps the same print size metadata. libgdiplus
+            // reads 0 dpi from a JPEG with no JFIF resolution, such as one with EXIF only, and
+            // SetResolution refuses 0, so such an image keeps the new bitmap's own resolution.
+            if (img.HorizontalResolution > 0 && img.VerticalResolution > 0) bmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);   // 元の解像度を引き継ぐ
             using (var g = Graphics.FromImage(bmp))
             using (var attr = new ImageAttributes())
             {

@@ -116,8 +116,6 @@ namespace SeldeNex.Tests
             return d;
         }
 
-        // libgdiplus writes a JPEG with no resolution and then can't draw it, so the JFIF
-        // header gets 96 dpi.
         public static string Image(string path, int w, int h, bool noise = false)
         {
             using (var b = new Bitmap(w, h, PixelFormat.Format24bppRgb))
@@ -129,12 +127,6 @@ namespace SeldeNex.Tests
                 Marshal.Copy(px, 0, d.Scan0, px.Length);
                 b.UnlockBits(d);
                 b.Save(path, Path.GetExtension(path) == ".png" ? ImageFormat.Png : ImageFormat.Jpeg);
-            }
-            if (Path.GetExtension(path) == ".jpg")
-            {
-                var raw = File.ReadAllBytes(path);
-                raw[13] = 1; raw[14] = 0; raw[15] = 96; raw[16] = 0; raw[17] = 96;
-                File.WriteAllBytes(path, raw);
             }
             return path;
         }
